@@ -97,6 +97,7 @@ namespace taltaTro.Hurricane.Net.Protocols.Tcp
 
             if (tcpClient.Client.RemoteEndPoint != null)
             {
+                RemoteEndPoint = tcpClient.Client.RemoteEndPoint;
                 Address = ((IPEndPoint)tcpClient.Client.RemoteEndPoint).Address;
                 Port = ((IPEndPoint)tcpClient.Client.RemoteEndPoint).Port;
             }
