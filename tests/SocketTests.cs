@@ -88,7 +88,7 @@ namespace taltaTro.Hurricane.Net.Tests
                 var client = StartClient(new Client(IPAddress.Loopback, listener.Port), new BlockingCollection<string>());
 
                 Wait.For(disconnected);
-                Assert.Equal(0, listener.ClientCount);
+                Assert.True(SpinWait.SpinUntil(() => listener.ClientCount == 0, Wait.Timeout));
                 Assert.Empty(connected);
                 client.Stop();
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -22,6 +23,11 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
         private string _realName;
         private ISocket _socket;
         private string _version;
+
+        /// <summary>
+        /// Collects the channels of the 322 lines until the 323 that ends the channel list.
+        /// </summary>
+        private readonly List<string> _channelList = new List<string>();
 
         /// <summary>
         /// Handlers are attached straight away. A socket swapped in later through the Socket
@@ -138,9 +144,9 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
             if (stream.Contains(" KICK "))
             {
                 var target = stream.Extract("KICK ", " ", 0);
-                // The channel is the text after "KICK <target>" up to " :". This relies on the
-                // target coming first in the parsed text.
-                var channel = stream.Extract($"KICK {target}", " :", 0);
+                // The kicked nick is the text after "KICK <target> " up to " :". IRC sends the
+                // channel first, so target holds the channel, and the event gets both in its order.
+                var channel = stream.Extract($"KICK {target} ", " :", 0);
                 if (OnKick != null)
                     OnKick(clientId, clientAddress, channel, target, from, host);
             }
@@ -148,9 +154,9 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
             if (stream.Contains(" INVITE "))
             {
                 var target = stream.Extract("INVITE ", " ", 0);
-                var channel = stream.Extract($"INVITE {target}", " :", 0);
+                var channel = stream.Extract($"INVITE {target} ", "", 0).TrimStart(':');
                 if (OnInvite != null)
-                    OnInvite(clientId, clientAddress, channel, target, from, host);
+                    OnInvite(clientId, clientAddress, target, channel, from, host);
             }
 
             if (stream.Contains(" PRIVMSG "))
@@ -192,7 +198,7 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
 
             if (stream.Contains(" PART "))
             {
-                var channel = stream.Extract("PART ", "", 0);
+                var channel = stream.Extract("PART ", "", 0).Split(' ')[0];
                 if (OnPart != null)
                     OnPart(clientId, clientAddress, from, channel, host);
             }
@@ -226,8 +232,18 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
             {
                 var channel = stream.Extract(" #", " ", 0);
                 var userList = stream.Extract(channel + " ", " :", 0);
+                _channelList.Add(channel);
                 if (OnUserInChannelListRetrieval != null)
                     OnUserInChannelListRetrieval(clientId, clientAddress, channel, userList);
+            }
+
+            // Numeric 323 ends the channel list, which is raised with the channels of the 322 lines
+            // before it.
+            if (stream.Contains(" 323 "))
+            {
+                if (OnChannelListRetrieval != null)
+                    OnChannelListRetrieval(clientId, clientAddress, _channelList.ToArray());
+                _channelList.Clear();
             }
 
             // End of MOTD (376) or the user-count reply (251) is treated as a sign that
