@@ -76,9 +76,9 @@ namespace taltaTro.Hurricane.Net.Web
 
 
                 var extraInformationPart = extraInformation.Trim();
-                // Splitting on PM/AM gives the date on the left and the size on the right; a
-                // directory row has no numeric size, so long.Parse throws.
-                var date = extraInformationPart.Split(new[] { "PM", "AM" }, StringSplitOptions.RemoveEmptyEntries)[0]
+                // Splitting on PM/AM gives the date on the left, kept with its PM/AM, and the size
+                // on the right; a directory row has no numeric size, so long.Parse throws.
+                var date = extraInformationPart.Substring(0, extraInformationPart.Split(new[] { "PM", "AM" }, StringSplitOptions.RemoveEmptyEntries)[0].Length + 2)
                                                .Trim();
                 var size = extraInformationPart.Split(new[] { "PM", "AM" }, StringSplitOptions.RemoveEmptyEntries)[1]
                                                .Trim();
