@@ -4,6 +4,7 @@ namespace taltaTro.Hurricane.Net.Tests
     using System.Collections.Concurrent;
     using System.Net;
     using System.Text;
+    using System.Threading;
     using Protocols.Irc;
     using Protocols.Tcp;
     using Xunit;
@@ -100,7 +101,7 @@ namespace taltaTro.Hurricane.Net.Tests
                 Tuple.Create<Action, string>(() => _irc.Part("#test"), "PART #test"),
                 Tuple.Create<Action, string>(() => _irc.Mode("+o", "#test", "bob"), "MODE #test +o bob"),
                 Tuple.Create<Action, string>(() => _irc.UserIp("bob"), "USERIP bob"),
-                Tuple.Create<Action, string>(() => _irc.SendAction("waves", "#test"), "ACTION #test :waves"),
+                Tuple.Create<Action, string>(() => _irc.SendAction("waves", "#test"), "PRIVMSG #test :\u0001ACTION waves\u0001"),
                 Tuple.Create<Action, string>(() => _irc.SendMessage("hi there", "#test"), "PRIVMSG #test :hi there"),
                 Tuple.Create<Action, string>(() => _irc.SendNotice("psst", "bob"), "NOTICE bob :psst"),
                 Tuple.Create<Action, string>(() => _irc.Kick("bob", "#test", "go away"), "KICK #test bob :go away"),
@@ -132,6 +133,8 @@ namespace taltaTro.Hurricane.Net.Tests
                 Tuple.Create(":bob!~bob@host.example PRIVMSG #test :\u0001ACTION waves\u0001", "action bob #test host.example waves bob"),
                 Tuple.Create(":bob!~bob@host.example NOTICE alice :psst", "notice bob alice host.example psst bob"),
                 Tuple.Create(":bob!~bob@host.example JOIN :#test", "join bob #test host.example"),
+                Tuple.Create(":bob!~bob@host.example JOIN #test", "join bob #test host.example"),
+                Tuple.Create(":bob!~bob@h PRIVMSG #test :see 451 and JOIN here", "message bob #test h see 451 and JOIN here bob"),
                 Tuple.Create(":bob!~bob@host.example PART #test :see you", "part bob #test host.example"),
                 Tuple.Create(":bob!~bob@host.example QUIT :gone", "quit bob host.example"),
                 Tuple.Create(":bob!~bob@host.example KICK #test alice :go away", "kick alice #test bob host.example"),
@@ -140,7 +143,7 @@ namespace taltaTro.Hurricane.Net.Tests
                 Tuple.Create(":irc.local 322 alice #test 2 :a topic", "entry test 2"),
                 Tuple.Create(":irc.local 322 alice #dev 5 :", "entry dev 5"),
                 Tuple.Create(":irc.local 323 alice :End of LIST", "list test,dev"),
-                Tuple.Create(":irc.local 251 alice :There are 2 users", "login"),
+                Tuple.Create(":irc.local 422 alice :MOTD File is missing", "login"),
                 Tuple.Create(":irc.local 376 alice :End of MOTD command", "login")
             };
 
@@ -157,6 +160,11 @@ namespace taltaTro.Hurricane.Net.Tests
             Serve(":bob!~bob@h JOIN :#one\r\n:bob!~bob@h JOIN :#two\r\n");
             Assert.Equal("join bob #one h", Wait.For(_events));
             Assert.Equal("join bob #two h", Wait.For(_events));
+
+            Serve(":bob!~bob@h PRIVMSG #test :half");
+            Thread.Sleep(200);
+            Serve(" a line\r\n");
+            Assert.Equal("message bob #test h half a line bob", Wait.For(_events));
 
             Serve(":irc.local 451 * :You have not registered\r\n");
             Assert.Equal("NICK alice", Wait.For(_serverLines));

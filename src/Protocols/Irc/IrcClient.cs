@@ -30,6 +30,11 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
         private readonly List<string> _channelList = new List<string>();
 
         /// <summary>
+        /// Holds, for each sender, the text after its last line break until the rest of that line arrives.
+        /// </summary>
+        private readonly Dictionary<Guid, string> _pendingLines = new Dictionary<Guid, string>();
+
+        /// <summary>
         /// Handlers are attached straight away. A socket swapped in later through the Socket
         /// property gets no handlers unless Initialize is called again.
         /// </summary>
@@ -89,9 +94,18 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
         private void SocketDataHasArrived(object sender, SocketDataEventArgs e)
         {
             // One arrival may carry several lines, or part of one. Splitting on both CR and LF
-            // leaves empty pieces between them, and those are skipped below.
-            var splittedCommands = e.Message.Split('\r', '\n');
-            foreach (var command in splittedCommands)
+            // leaves empty pieces between them, and those are skipped below. The last piece is not
+            // ended by a line break yet, so it waits for the next arrival from the same sender.
+            string[] splittedCommands;
+            lock (_pendingLines)
+            {
+                string pending;
+                _pendingLines.TryGetValue(e.Identifier, out pending);
+                splittedCommands = (pending + e.Message).Split('\r', '\n');
+                _pendingLines[e.Identifier] = splittedCommands[splittedCommands.Length - 1];
+            }
+
+            foreach (var command in splittedCommands.Take(splittedCommands.Length - 1))
             {
                 if (!string.IsNullOrEmpty(command.Trim()))
                 {
@@ -104,6 +118,11 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
 
         private void SocketRemoteEndpointHasDisconnected(object sender, SocketEventArgs e)
         {
+            lock (_pendingLines)
+            {
+                _pendingLines.Remove(e.Identifier);
+            }
+
             if (OnDisconnect != null)
                 OnDisconnect(e.Identifier, ((IPEndPoint)e.Socket.RemoteEndPoint).Address);
         }
@@ -139,19 +158,21 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
 
             var from = stream.Extract(":", "!", 0);
             var host = stream.Extract("@", " ", 0);
+            // The command words are looked for only before the trailing " :" parameter, so the
+            // text of a message never counts as a command.
+            var head = stream.Split(new[] { " :" }, 2, StringSplitOptions.None)[0] + " ";
             // The checks below do not exclude each other. A line containing several of these words
             // raises every matching event.
-            if (stream.Contains(" KICK "))
+            if (head.Contains(" KICK "))
             {
-                var target = stream.Extract("KICK ", " ", 0);
-                // The kicked nick is the text after "KICK <target> " up to " :". IRC sends the
-                // channel first, so target holds the channel, and the event gets both in its order.
-                var channel = stream.Extract($"KICK {target} ", " :", 0);
+                // IRC sends the channel first, then the kicked nick up to " :".
+                var channel = stream.Extract("KICK ", " ", 0);
+                var nick = stream.Extract($"KICK {channel} ", " :", 0);
                 if (OnKick != null)
-                    OnKick(clientId, clientAddress, channel, target, from, host);
+                    OnKick(clientId, clientAddress, nick, channel, from, host);
             }
 
-            if (stream.Contains(" INVITE "))
+            if (head.Contains(" INVITE "))
             {
                 var target = stream.Extract("INVITE ", " ", 0);
                 var channel = stream.Extract($"INVITE {target} ", "", 0).TrimStart(':');
@@ -159,7 +180,7 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
                     OnInvite(clientId, clientAddress, target, channel, from, host);
             }
 
-            if (stream.Contains(" PRIVMSG "))
+            if (head.Contains(" PRIVMSG "))
             {
                 //~NormalUser@*
                 var mail = stream.Extract("~", "@", 0);
@@ -177,7 +198,7 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
                 }
             }
 
-            if (stream.Contains(" NOTICE "))
+            if (head.Contains(" NOTICE "))
             {
                 var mail = stream.Extract("~", "@", 0);
                 //NOTICE NotInChannel 
@@ -187,39 +208,39 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
                     OnNotice(clientId, clientAddress, from, target, host, message, mail);
             }
 
-            if (stream.Contains(" JOIN "))
+            if (head.Contains(" JOIN "))
             {
-                // Only the "JOIN :#channel" form is parsed. Everything after the colon is taken as
-                // the channel.
-                var channel = stream.Extract("JOIN :", "", 0);
+                // The channel may come with or without a leading colon.
+                var channel = stream.Extract("JOIN ", "", 0).TrimStart(':');
                 if (OnJoin != null)
                     OnJoin(clientId, clientAddress, from, channel, host);
             }
 
-            if (stream.Contains(" PART "))
+            if (head.Contains(" PART "))
             {
                 var channel = stream.Extract("PART ", "", 0).Split(' ')[0];
                 if (OnPart != null)
                     OnPart(clientId, clientAddress, from, channel, host);
             }
 
-            if (stream.Contains(" QUIT "))
+            if (head.Contains(" QUIT "))
             {
-                var channel = stream.Extract("QUIT ", "", 0);
+                // A quit has no channel; its text is the reason.
+                var message = stream.Extract("QUIT ", "", 0).TrimStart(':');
                 if (OnQuit != null)
-                    OnQuit(clientId, clientAddress, from, channel, host, "");
+                    OnQuit(clientId, clientAddress, from, "", host, message);
             }
 
             // Numeric 451 means the server considers this client unregistered, so the stored
             // credentials are sent again.
-            if (stream.Contains(" 451 "))
+            if (head.Contains(" 451 "))
             {
                 Login();
             }
 
             // Numeric 353 is a names reply. The text after the first " :" is split on spaces into
             // nicks, which may keep their mode prefixes such as '@'.
-            if (stream.Contains(" 353 "))
+            if (head.Contains(" 353 "))
             {
                 var userList = stream.Extract(" :", "", 0).Split(' ');
                 if (OnUserListRetrieval != null)
@@ -228,7 +249,7 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
 
             // Numeric 322 is a channel list entry. The channel is read after " #" without the '#',
             // and the text up to " :" is the user count.
-            if (stream.Contains(" 322 "))
+            if (head.Contains(" 322 "))
             {
                 var channel = stream.Extract(" #", " ", 0);
                 var userList = stream.Extract(channel + " ", " :", 0);
@@ -239,16 +260,16 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
 
             // Numeric 323 ends the channel list, which is raised with the channels of the 322 lines
             // before it.
-            if (stream.Contains(" 323 "))
+            if (head.Contains(" 323 "))
             {
                 if (OnChannelListRetrieval != null)
                     OnChannelListRetrieval(clientId, clientAddress, _channelList.ToArray());
                 _channelList.Clear();
             }
 
-            // End of MOTD (376) or the user-count reply (251) is treated as a sign that
-            // registration finished.
-            if (stream.Contains(" 376 ") || stream.Contains(" 251 "))
+            // End of MOTD (376), or no MOTD (422), is the last reply to registration; a server sends
+            // one of the two.
+            if (head.Contains(" 376 ") || head.Contains(" 422 "))
             {
                 if (OnLogin != null)
                     OnLogin(clientId, clientAddress);
@@ -318,8 +339,8 @@ namespace taltaTro.Hurricane.Net.Protocols.Irc
 
         public void SendAction(string message, string target)
         {
-            // Sends a bare ACTION command, not a CTCP-wrapped PRIVMSG.
-            _socket.Send($"ACTION {target.Replace(" ", "_")} :{message}\r\n");
+            // An action is a CTCP ACTION inside a PRIVMSG.
+            _socket.Send($"PRIVMSG {target.Replace(" ", "_")} :\u0001ACTION {message}\u0001\r\n");
         }
 
         public void SendMessage(string message, string target)
