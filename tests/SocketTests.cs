@@ -71,7 +71,14 @@ namespace taltaTro.Hurricane.Net.Tests
                 first.Stop();
                 Assert.Equal(firstId, Wait.For(disconnected).Identifier);
                 Assert.True(SpinWait.SpinUntil(() => !listener.IsClientAvailable(firstId), Wait.Timeout));
+                Assert.False(listener.IsClientConnected(firstId));
                 Assert.Equal(1, listener.ClientCount);
+
+                first.Start();
+                Wait.For(connected);
+                first.Send("again");
+                Assert.Equal("again", Wait.For(data).Message);
+                first.Stop();
                 second.Stop();
             }
         }
@@ -95,6 +102,25 @@ namespace taltaTro.Hurricane.Net.Tests
         }
 
         [Fact]
+        public void ListenerDropsClientWhenRequestHandlerThrows()
+        {
+            using (var listener = StartListener(new BlockingCollection<SocketEventArgs>(), new BlockingCollection<SocketDataEventArgs>()))
+            {
+                var requests = 0;
+                listener.ConnectionRequestReceived += (sender, e) =>
+                {
+                    Interlocked.Increment(ref requests);
+                    throw new InvalidOperationException();
+                };
+                var client = new Client(IPAddress.Loopback, listener.Port);
+                client.Start();
+
+                Assert.True(SpinWait.SpinUntil(() => requests == 1 && listener.ClientCount == 0, Wait.Timeout));
+                client.Stop();
+            }
+        }
+
+        [Fact]
         public void ClientReportsUnreachableEndpoint()
         {
             var unreachable = new BlockingCollection<SocketEventArgs>();
@@ -109,6 +135,7 @@ namespace taltaTro.Hurricane.Net.Tests
         public void UdpSocketTakesFirstSenderAsPeer()
         {
             Assert.Throws<ArgumentException>(() => new UdpSocket { Address = IPAddress.Loopback }.Start());
+            new UdpSocket().Dispose();
 
             var first = new UdpSocket { Address = IPAddress.Loopback, Port = Wait.FreePort() };
             var second = new UdpSocket { Address = IPAddress.Loopback, Port = Wait.FreePort() };
@@ -117,6 +144,7 @@ namespace taltaTro.Hurricane.Net.Tests
             var secondReceived = new BlockingCollection<SocketDataEventArgs>();
             first.RemoteEndpointHasConnected += (sender, e) => peers.Add(e.Socket.RemoteEndPoint);
             first.DataHasArrived += (sender, e) => firstReceived.Add(e.Message);
+            first.DataHasArrived += (sender, e) => { throw new InvalidOperationException(); };
             second.DataHasArrived += (sender, e) => secondReceived.Add(e);
             first.Start();
             second.Start();
@@ -130,6 +158,9 @@ namespace taltaTro.Hurricane.Net.Tests
                 var answer = Wait.For(secondReceived);
                 Assert.Equal("answer", answer.Message);
                 Assert.Equal(new IPEndPoint(IPAddress.Loopback, first.Port), answer.RemoteEndPoint);
+
+                second.Send("again", new IPEndPoint(IPAddress.Loopback, first.Port));
+                Assert.Equal("again", Wait.For(firstReceived));
             }
             finally
             {

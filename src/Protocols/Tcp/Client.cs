@@ -1,6 +1,7 @@
 namespace taltaTro.Hurricane.Net.Protocols.Tcp
 {
     using System;
+    using System.Diagnostics;
     using System.Linq;
     using System.Net;
     using System.Net.Sockets;
@@ -413,16 +414,11 @@ namespace taltaTro.Hurricane.Net.Protocols.Tcp
             }
             catch (Exception exception)
             {
-                // Only a connection reset stops the client; other errors end the read loop without
-                // a disconnect event.
+                // Any socket error ends the connection, so the client stops and reports it.
                 var socketException = exception.InnerException as SocketException;
                 if (socketException != null)
                 {
-                    var socketError = socketException.SocketErrorCode;
-                    if (socketError == SocketError.ConnectionReset)
-                    {
-                        StopClient();
-                    }
+                    StopClient();
                 }
             }
         }
@@ -452,12 +448,13 @@ namespace taltaTro.Hurricane.Net.Protocols.Tcp
         public void Send(Byte[] data)
         {
             // Waits up to Timeout milliseconds (30000 by default) for the connection; the polling
-            // task keeps running after the wait gives up.
+            // task gives up with the wait.
             if (!IsRunning)
             {
+                var waited = Stopwatch.StartNew();
                 var task = new Task(() =>
                                     {
-                                        while (!IsRunning)
+                                        while (!IsRunning && waited.ElapsedMilliseconds < Timeout)
                                         {
                                             System.Threading.Thread.Sleep(50);
                                         }
@@ -468,7 +465,7 @@ namespace taltaTro.Hurricane.Net.Protocols.Tcp
 
             // Dispose and throw only when there is no stream; otherwise the code goes on to the
             // write.
-            if (!IsRunning && !IsDisposed && (_networkStream == null))
+            if (!IsRunning && (_networkStream == null))
             {
                 Dispose();
                 throw new InvalidOperationException("You have to connect the client first");
@@ -476,9 +473,10 @@ namespace taltaTro.Hurricane.Net.Protocols.Tcp
 
             if (!_networkStream.CanWrite)
             {
+                var waited = Stopwatch.StartNew();
                 Task.Factory.StartNew(() =>
                                       {
-                                          while (!_networkStream.CanWrite)
+                                          while (!_networkStream.CanWrite && waited.ElapsedMilliseconds < Timeout)
                                           {
                                               System.Threading.Thread.Sleep(50);
                                           }
@@ -507,6 +505,9 @@ namespace taltaTro.Hurricane.Net.Protocols.Tcp
             if (_tcpClient != null)
             {
                 _tcpClient.Close();
+                // A closed TcpClient can't connect again, so a later Start makes a new one.
+                _tcpClient = null;
+                _isConnected = false;
             }
         }
 

@@ -173,6 +173,7 @@ namespace taltaTro.Hurricane.Net.Protocols.Tcp
             _tcpListener = new TcpListener(Address, Port);
             _backLog = backLog;
             _tcpListener.Start(_backLog);
+            IsRunning = true;
 
             DoBeginAcceptTcpClient();
         }
@@ -306,21 +307,21 @@ namespace taltaTro.Hurricane.Net.Protocols.Tcp
         /// <param name="asyncResult">The result.</param>
         private void DoAcceptTcpClientCallback(IAsyncResult asyncResult)
         {
-            // Every failure in accepting is swallowed; once EndAccept throws, no new accept is
-            // posted and listening stops.
+            TcpClient tcpClient = null;
+            Client client = null;
             try
             {
                 // exit if listener is not available anymore
                 if (_tcpListener != null)
                 {
                     // fires end of asymc method for accepting tcp client
-                    var tcpClient = _tcpListener.EndAcceptTcpClient(asyncResult);
+                    tcpClient = _tcpListener.EndAcceptTcpClient(asyncResult);
 
                     // reopend the async call
                     DoBeginAcceptTcpClient();
 
                     // build up the client
-                    var client = new Client(tcpClient)
+                    client = new Client(tcpClient)
                                  {
                                      DelayedTransmission = DelayedTransmission,
                                      BufferSize = BufferSize
@@ -379,6 +380,17 @@ namespace taltaTro.Hurricane.Net.Protocols.Tcp
             }
             catch
             {
+                // A failed accept posts the next one while the listener runs, and a client that a
+                // throwing handler left half set up is removed.
+                if (tcpClient == null && IsRunning)
+                {
+                    DoBeginAcceptTcpClient();
+                }
+
+                if (client != null)
+                {
+                    RemoveClient(client.EntityIdentifier);
+                }
             }
         }
 
@@ -466,9 +478,8 @@ namespace taltaTro.Hurricane.Net.Protocols.Tcp
         /// <returns></returns>
         private Client GetClientByIdentifier(Guid identifier)
         {
-            // ContainsKey followed by the indexer is not atomic; a concurrent removal between the
-            // two calls throws KeyNotFoundException.
-            return _clients.ContainsKey(identifier) ? _clients[identifier] : null;
+            Client client;
+            return _clients.TryGetValue(identifier, out client) ? client : null;
         }
 
         /// <summary>
@@ -487,8 +498,8 @@ namespace taltaTro.Hurricane.Net.Protocols.Tcp
         /// <returns>True when the TCP client is connected.</returns>
         public bool IsClientConnected(Guid identifier)
         {
-            // An unknown identifier throws a NullReferenceException instead of returning false.
-            return GetClientByIdentifier(identifier).IsRunning;
+            var client = GetClientByIdentifier(identifier);
+            return client != null && client.IsRunning;
         }
 
         /// <summary>
@@ -533,6 +544,7 @@ namespace taltaTro.Hurricane.Net.Protocols.Tcp
         public void Dispose()
         {
             IsDisposed = true;
+            IsRunning = false;
 
             // Each client is removed in parallel; RemoveClient tolerates clients that are already
             // gone.
@@ -541,8 +553,10 @@ namespace taltaTro.Hurricane.Net.Protocols.Tcp
                                            RemoveClient(client.Value.EntityIdentifier);
                                        });
             
-            // Throws if Start was never called, because the listener field is still null.
-            _tcpListener.Stop();
+            if (_tcpListener != null)
+            {
+                _tcpListener.Stop();
+            }
             _clients.Clear();
         }
 

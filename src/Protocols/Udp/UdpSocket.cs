@@ -201,12 +201,22 @@ namespace taltaTro.Hurricane.Net.Protocols.Udp
                     }
                 }
 
-                // The next receive is posted only after the handlers return, so a handler that
-                // throws ends the receive loop silently.
+                // The next receive is posted only after the handlers return.
                 DoRead();
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                // A failed receive, such as from an unreachable peer, is reported; neither it nor a
+                // handler that throws ends receiving while the socket runs.
+                if (exception is SocketException && RemoteEndpointUnreachable != null)
+                {
+                    RemoteEndpointUnreachable(this, new SocketEventArgs(this, EntityIdentifier));
+                }
+
+                if (IsRunning)
+                {
+                    DoRead();
+                }
             }
         }
 
@@ -293,9 +303,12 @@ namespace taltaTro.Hurricane.Net.Protocols.Udp
         {
             IsRunning = false;
             IsConnected = false;
-            // Disposing the socket ends any pending BeginReceiveFrom, which then fails inside the
-            // swallowed callback.
-            _socket.Dispose();
+            // Disposing the socket ends any pending BeginReceiveFrom, which then returns in the
+            // callback. Before Start, or after Dispose, there is no socket.
+            if (_socket != null)
+            {
+                _socket.Dispose();
+            }
         }
 
         /// <summary>
