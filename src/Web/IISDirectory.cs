@@ -2,6 +2,7 @@ namespace taltaTro.Hurricane.Net.Web
 {
     using System.Collections.Generic;
     using System.Net;
+    using System.Net.Mime;
     using System.Text;
 
     /// <summary>
@@ -57,9 +58,11 @@ namespace taltaTro.Hurricane.Net.Web
         private void Initialize(string url)
         {
             byte[] htmlStream = _webClient.DownloadData(url);
-            // Decoding uses the system ANSI code page, not the charset the server sends, so
-            // non-ASCII file names can come out wrong.
-            var stringStream = Encoding.Default.GetString(htmlStream);
+            // Decoding uses the charset the server sends, or the system ANSI code page when it
+            // sends none.
+            var charset = new ContentType(_webClient.ResponseHeaders[HttpResponseHeader.ContentType] ?? "text/html").CharSet;
+            var stringStream = (charset == null ? Encoding.Default : Encoding.GetEncoding(charset)).GetString(htmlStream);
+            _webClient.Dispose();
 
             var directoryItems = new List<IISDirectoryItem>();
 

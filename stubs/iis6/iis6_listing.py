@@ -30,7 +30,7 @@ class ListingHandler(http.server.SimpleHTTPRequestHandler):
         page = (f"<html><head><title>{title}</title></head><body><H1>{title}</H1><hr>\r\n\r\n"
                 f"<pre>{''.join(rows)}</pre><hr></body></html>").encode()
         self.send_response(200)
-        self.send_header("Content-Type", "text/html")
+        self.send_header("Content-Type", "text/html; charset=utf-8")
         self.send_header("Content-Length", str(len(page)))
         self.end_headers()
         self.wfile.write(page)
