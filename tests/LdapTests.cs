@@ -99,6 +99,7 @@ namespace taltaTro.Hurricane.Net.Tests
 
             Assert.Equal(new[] { "Jane Doe", "John Roe" }, manager.GetNamesOfGroup("Staff").OrderBy(name => name));
             Assert.Equal(new[] { "jane@example.org", "john@example.org" }, manager.GetUsersOfGroup("Staff").Select(user => user.Email).OrderBy(mail => mail));
+            Assert.Equal("richard@example.org", Assert.Single(manager.GetUsersOfGroup("Board")).Email);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.DirectoryServices;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using taltaTro.Hurricane.Extensions;
 
 namespace taltaTro.Hurricane.Net.Protocols.Ldap
@@ -94,9 +95,9 @@ namespace taltaTro.Hurricane.Net.Protocols.Ldap
                 foreach (var member in result.Properties["member"])
                 {
                     // Each member value is a distinguished name. Only the text from the first '='
-                    // up to the next ',' is kept. For example, "CN=Jane Doe,OU=Staff,DC=corp"
-                    // becomes "Jane Doe".
-                    var toBeFound = member.ToString().Extract("=", ",", 0);
+                    // up to the next unescaped ',' is kept, with its escapes undone. For example,
+                    // "CN=Doe\, Jane,OU=Staff,DC=corp" becomes "Doe, Jane".
+                    var toBeFound = Regex.Replace(Regex.Match(member.ToString(), @"=((?:\\.|[^,\\])*)").Groups[1].Value, @"\\(.)", "$1");
                     tempUsernames.Add(toBeFound);
                 }
 
@@ -126,9 +127,12 @@ namespace taltaTro.Hurricane.Net.Protocols.Ldap
                 // returns null here.
                 foreach (var username in usernames)
                 {
-                    // Get returns null for a member it cannot resolve, and that null is added to
-                    // the list as is.
-                    users.Add(Get(username));
+                    // Get returns null for a member it cannot resolve, and that member is left out.
+                    var user = Get(username);
+                    if (user != null)
+                    {
+                        users.Add(user);
+                    }
                 }
 
                 return users;
